@@ -139,7 +139,7 @@ public static class Installer {
     root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
     Files.NoLinks(root);
     var protect = new[] { Path.GetPathRoot(root).TrimEnd(Path.DirectorySeparatorChar), Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Environment.GetFolderPath(Environment.SpecialFolder.Personal), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Environment.GetFolderPath(Environment.SpecialFolder.Windows) };
-    if (root.Length < 8 || protect.Any(p => root.Equals(p, StringComparison.OrdinalIgnoreCase)) || Files.Within(root, Environment.GetFolderPath(Environment.SpecialFolder.Windows))) throw new IOException("install-folder");
+    if (root.Length < 8 || protect.Any(p => root.Equals(p, StringComparison.OrdinalIgnoreCase)) || (Environment.GetFolderPath(Environment.SpecialFolder.Windows) != "" && Files.Within(root, Environment.GetFolderPath(Environment.SpecialFolder.Windows)))) throw new IOException("install-folder");
     if (Directory.Exists(root) && Directory.EnumerateFileSystemEntries(root).Any() && !Own(root)) throw new IOException("install-not-empty");
   }
 
