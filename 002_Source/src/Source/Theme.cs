@@ -20,7 +20,7 @@ public static class Theme
 
     public static Label Label(string text, float size, bool bold = false, Color? color = null)
     {
-        return new Label { Text = text, Font = Font(size, bold), ForeColor = color ?? Text, BackColor = Color.Transparent };
+        return new Label { Text = text, Font = Font(size, bold), ForeColor = color ?? Text, BackColor = Color.Transparent, AutoSize = true };
     }
 }
 
