@@ -164,12 +164,16 @@ namespace Weltaro.Connect.Tests
             using (var phone = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             using (var session = new ConnectSession())
             {
-                phone.Client.ReceiveTimeout = 3000;
+                phone.Client.ReceiveTimeout = 200;
                 session.Start(Game.Find("dirt2"), "127.0.0.1", ((IPEndPoint)phone.Client.LocalEndPoint).Port, () => Program.Create("dirt2", None), () => true, true);
-                Thread.Sleep(300);
-                Send(Floats(66, 7, 5f, 33, 2f), 20777);
                 var from = new IPEndPoint(IPAddress.Any, 0);
-                Assert.Equal("{\"game\":\"dirt2\",\"speed\":5,\"rpm\":0,\"maxRpm\":0,\"gear\":2,\"throttle\":0,\"brake\":0}", Encoding.UTF8.GetString(phone.Receive(ref from)));
+                byte[] received = null;
+                for (var i = 0; i < 20 && received == null; i++)
+                {
+                    Send(Floats(66, 7, 5f, 33, 2f), 20777);
+                    try { received = phone.Receive(ref from); } catch (SocketException) { }
+                }
+                Assert.Equal("{\"game\":\"dirt2\",\"speed\":5,\"rpm\":0,\"maxRpm\":0,\"gear\":2,\"throttle\":0,\"brake\":0}", Encoding.UTF8.GetString(received));
                 Assert.Equal(1, session.Status.Packets);
             }
         }
