@@ -93,7 +93,7 @@ namespace Weltaro.Connect
             var buffer = Enumerable.Range(0, view.ReadInt32(32)).OrderByDescending(i => view.ReadInt32(48 + 16 * i)).First();
             var data = view.ReadInt32(52 + 16 * buffer);
             var vars = new Dictionary<string, double>();
-            for (int i = 0, header = view.ReadInt32(28); i < view.ReadInt32(24); i++, header += 144)
+            for (int i = 0, count = view.ReadInt32(24), header = view.ReadInt32(28); i < count; i++, header += 144)
             {
                 var type = view.ReadInt32(header);
                 var offset = data + view.ReadInt32(header + 4);
