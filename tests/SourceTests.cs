@@ -174,6 +174,7 @@ namespace Weltaro.Connect.Tests
                     try { received = phone.Receive(ref from); } catch (SocketException) { }
                 }
                 Assert.Equal("{\"game\":\"dirt2\",\"speed\":5,\"rpm\":0,\"maxRpm\":0,\"gear\":2,\"throttle\":0,\"brake\":0}", Encoding.UTF8.GetString(received));
+                for (var i = 0; i < 50 && session.Status.Packets == 0; i++) Thread.Sleep(20);
                 Assert.Equal(1, session.Status.Packets);
             }
         }
