@@ -88,8 +88,8 @@ public sealed class SetupForm : BrandForm
         string[] includedGames = { "Euro Truck Simulator 2 · American Truck Simulator", "Assetto Corsa · Competizione · iRacing · Automobilista 2", "Gran Turismo 7 · DiRT Rally 2.0 · EA SPORTS WRC" };
             for (int i = 0; i < includedGames.Length; i++)
             {
-                var game = Theme.Label(includedGames[i], 11, i == 0);
-                game.SetBounds(18, 44 + i * 30, 684, 26); included.Controls.Add(game);
+                var gamesLabel = Theme.Label(includedGames[i], 11, i == 0);
+                gamesLabel.SetBounds(18, 44 + i * 30, 684, 26); included.Controls.Add(gamesLabel);
             }
         if (removeRoot == null)
         {

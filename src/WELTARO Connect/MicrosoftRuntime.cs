@@ -54,8 +54,8 @@ namespace Weltaro.Connect
                     Size = (uint)Marshal.SizeOf(typeof(TrustData)), Ui = 2, Choice = 1, File = pointer,
                 };
                 if (WinVerifyTrust(IntPtr.Zero, ref action, ref data) != 0) return false;
-                using (var chain = new X509Certificate2(X509Certificate.CreateFromSignedFile(file)))
-                    return chain.Subject.IndexOf("O=Microsoft Corporation", StringComparison.OrdinalIgnoreCase) >= 0;
+                using (var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(file)))
+                    return certificate.Subject.IndexOf("O=Microsoft Corporation", StringComparison.OrdinalIgnoreCase) >= 0;
             }
             catch (CryptographicException) { return false; }
             finally
@@ -67,8 +67,8 @@ namespace Weltaro.Connect
 
         public static async Task Offer(IWin32Window owner, string language)
         {
-            var truck = language == "es";
-            if (MessageBox.Show(owner, truck
+            var spanish = language == "es";
+            if (MessageBox.Show(owner, spanish
                 ? "El plugin de camiones necesita Microsoft Visual C++ en este PC. Connect descargará el instalador oficial y lo abrirá para que completes la instalación. ¿Continuar?"
                 : "Truck telemetry needs Microsoft Visual C++ on this PC. Connect will download Microsoft\u2019s official installer and open it for you to complete setup. Continue?",
                 "WELTARO Connect", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk) != DialogResult.OK)
@@ -88,7 +88,7 @@ namespace Weltaro.Connect
                 if (process.ExitCode != 0 && process.ExitCode != 3010 && process.ExitCode != 1638)
                     throw new IOException("runtime-installation");
                 if (process.ExitCode == 3010)
-                    MessageBox.Show(owner, truck
+                    MessageBox.Show(owner, spanish
                         ? "Reinicia Windows para terminar de instalar el componente de Microsoft."
                         : "Restart Windows to finish installing the Microsoft component.",
                         "WELTARO Connect");

@@ -163,7 +163,7 @@ public static class Installer {
     Directory.CreateDirectory(stage);
     var original = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
     var changed = new List<string>();
-    var had_root = Directory.Exists(root);
+    var hadRoot = Directory.Exists(root);
     try {
       InstallManifest plan;
       using (var z = new ZipArchive(payload, ZipArchiveMode.Read, true)) {
@@ -208,7 +208,7 @@ public static class Installer {
         else Files.Atomic(Path.Combine(root, name), original[name]);
       }
       foreach (var d in changed.Select(n => Path.GetDirectoryName(Path.Combine(root,n))).Where(d => d != root).Distinct().OrderByDescending(d => d.Length)) if (Files.Within(d, root) && Directory.Exists(d) && !Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d);
-      if (!had_root && Directory.Exists(root) && !Directory.EnumerateFileSystemEntries(root).Any()) Directory.Delete(root);
+      if (!hadRoot && Directory.Exists(root) && !Directory.EnumerateFileSystemEntries(root).Any()) Directory.Delete(root);
       throw;
     }
     finally { if (Files.Within(stage, parent) && Path.GetFileName(stage).StartsWith(".weltaro-connect-stage-", StringComparison.Ordinal)) { Files.NoLinks(stage); if (Directory.Exists(stage)) Directory.Delete(stage, true); } }
