@@ -196,7 +196,7 @@ public sealed class SetupForm : BrandForm
         if (finished)
         {
             if (removeRoot == null)
-                Process.Start(new ProcessStartInfo(Path.Combine(folder.Box.Text, "WELTARO Connect.exe")) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(Path.Combine(folder.Box.Text, Installer.AppName)) { UseShellExecute = true });
             Close();
             return;
         }
@@ -237,7 +237,7 @@ public sealed class SetupForm : BrandForm
                             catch (UnauthorizedAccessException) {}
                             if (restoredDirectly) continue;
                             string helper=Path.Combine(removeRoot,"Weltaro.Connect.GameSetup.exe");
-                            InstallManifest approvedHelperManifest=Files.Read<InstallManifest>(Path.Combine(removeRoot,".weltaro-connect-install.json"));
+                            InstallManifest approvedHelperManifest=Files.Read<InstallManifest>(Path.Combine(removeRoot,Installer.Marker));
                             if(!approvedHelperManifest.Files.ContainsKey("Weltaro.Connect.GameSetup.exe")||Files.Hash(helper)!=approvedHelperManifest.Files["Weltaro.Connect.GameSetup.exe"])throw new IOException("helper-integrity");
                             using (var process=Process.Start(new ProcessStartInfo(helper,"--restore-scs "+game.Id+" \""+root+"\"")
                             {UseShellExecute=true,Verb="runas",WorkingDirectory=Environment.SystemDirectory}))
