@@ -1,7 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace Weltaro.Connect
 {
